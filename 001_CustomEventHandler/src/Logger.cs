@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+
+namespace CustomEventHandler
+{
+    class Logger
+    {
+        public static void CreateLogEntry(string Message)
+        {
+            string directorypath = Path.GetPathRoot(Environment.SystemDirectory) + @"\Program Files\BRIREVEX\Logs";
+
+            if (!Directory.Exists(directorypath))
+                Directory.CreateDirectory(directorypath);
+
+            string filename = DateTime.Now.Month.ToString() + DateTime.Now.Year.ToString() + ".log";
+
+            if (!File.Exists(directorypath + @"\" + filename))
+                File.CreateText(directorypath + @"\" + filename).Close();
+
+            StreamWriter sw = File.AppendText(directorypath + @"\" + filename);
+            sw.WriteLine(Message);
+            sw.Flush();
+            sw.Close();
+        }
+    }
+}
