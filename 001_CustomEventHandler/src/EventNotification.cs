@@ -41,7 +41,7 @@ namespace CustomEventHandler
         {
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
-            doc.Load(Path.GetPathRoot(Environment.SystemDirectory) + @"\Program Files\BRIREVEX\TicketManager\TicketM\Configuration\TicketProcessingService.exe.config");
+            doc.Load(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\BRIREVEX\TicketManager\TicketM\Configuration\TicketProcessingService.exe.config");
 
             XmlNode node = doc.DocumentElement;
             return doc.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']").Attributes["value"].Value;

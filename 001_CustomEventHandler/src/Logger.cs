@@ -7,7 +7,7 @@ namespace CustomEventHandler
     {
         public static void CreateLogEntry(string Message)
         {
-            string directorypath = Path.GetPathRoot(Environment.SystemDirectory) + @"\Program Files\BRIREVEX\Logs";
+            string directorypath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\BRIREVEX\Logs";
 
             if (!Directory.Exists(directorypath))
                 Directory.CreateDirectory(directorypath);

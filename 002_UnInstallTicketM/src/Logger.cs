@@ -7,7 +7,7 @@ namespace UnInstallTicketM
     {
         public static void CreateLogEntry(string Message)
         {
-            string LogPath = Path.GetPathRoot(Environment.SystemDirectory) +  @"\Program Files\BRIREVEX\Logs";
+            string LogPath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) +  @"Program Files\BRIREVEX\Logs";
             if (!Directory.Exists(LogPath))
                 Directory.CreateDirectory(LogPath);
             // The month is not zero-padded, so March 2024 gives "32024.log" and November 2024

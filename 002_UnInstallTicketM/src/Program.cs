@@ -18,7 +18,7 @@ namespace UnInstallTicketM
         {
             try
             {
-                string LogPath = Path.GetPathRoot(Environment.SystemDirectory) +  @"Program Files\BRIREVEX\TicketManager";
+                string LogPath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) +  @"Program Files\BRIREVEX\TicketManager";
                 ServiceController sc = new ServiceController("TicketProcessingService");
                 // The service is stopped before its executable is unregistered from that same
                 // folder.
@@ -38,13 +38,13 @@ namespace UnInstallTicketM
                 iisManager.ApplicationPools.Remove(apppool);
                 iisManager.CommitChanges();
                 Logger.CreateLogEntry("App pool removed");
-                string BRIREVEXPath = Path.GetPathRoot(Environment.SystemDirectory) +   @"Program Files\BRIREVEX";
+                string BRIREVEXPath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) +   @"Program Files\BRIREVEX";
                 // This also deletes the Logs folder. The next log call creates it again, along
                 // with a new monthly file.
                 Directory.Delete(BRIREVEXPath, true);
                 Logger.CreateLogEntry("folder BRIREVEX under program files deleted");
-                string TicketNotificationDLL = Path.GetPathRoot(Environment.SystemDirectory) + @"\Program Files\Microsoft Team Foundation Server 11.0\Application Tier\Web Services\bin\Plugins\TicketNotification.dll";
-                string TicketConfigConfig = Path.GetPathRoot(Environment.SystemDirectory) + @"\Program Files\Microsoft Team Foundation Server 11.0\Application Tier\Web Services\bin\Plugins\TicketNotification.dll.config";
+                string TicketNotificationDLL = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\Microsoft Team Foundation Server 11.0\Application Tier\Web Services\bin\Plugins\TicketNotification.dll";
+                string TicketConfigConfig = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\Microsoft Team Foundation Server 11.0\Application Tier\Web Services\bin\Plugins\TicketNotification.dll.config";
                 File.Delete(TicketNotificationDLL);
                 File.Delete(TicketConfigConfig);
                 Logger.CreateLogEntry("Files from plugins deleted. Event handlers");
