@@ -11,3 +11,6 @@ plugins="$root/Microsoft Team Foundation Server 11.0/Application Tier/Web Servic
 mkdir -p "$site/Configuration" "$root/BRIREVEX/Logs" "$plugins"
 rm -rf "$STUBS_DATA" && mkdir -p "$STUBS_DATA"
 for sample in "$repo"/stubs/*/sample; do cp -r "$sample"/. "$STUBS_DATA"/; done
+cp "$repo"/003_TicketM/Configuration/TicketProcessingService.exe.config "$site/Configuration/"
+plugin="$repo/001_CustomEventHandler/bin/Debug/net48"
+cp "$plugin"/TicketNotification.dll "$plugin"/Microsoft.Exchange.WebServices.dll "$plugin"/Stubs.Directory.dll "$plugins/"

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Xml;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +34,13 @@ namespace TicketManager.Tests
             StubsData = Path.Combine(Path.GetTempPath(), "ticketm-tests");
             Environment.SetEnvironmentVariable("STUBS_DATA", StubsData);
             Assert.Equal(0, Run("bash", "stubs/install.sh", "", out string output));
+        }
+
+        public static XmlDocument State(string file)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(StubsData, file));
+            return doc;
         }
 
         public static string Log()

@@ -9,13 +9,6 @@ namespace TicketManager.Tests
         private const string Plugins = Installed.Root + "Microsoft Team Foundation Server 11.0/Application Tier/Web Services/bin/Plugins/";
         private const string Exe = "002_UnInstallTicketM/bin/Debug/net48/UnInstallTicketM.exe";
 
-        private static XmlDocument State(string file)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.Load(Path.Combine(Installed.StubsData, file));
-            return doc;
-        }
-
         [Fact]
         public void UninstallRemovesServiceSitePoolFoldersAndPlugin()
         {
@@ -25,8 +18,8 @@ namespace TicketManager.Tests
             Assert.Equal(0, Installed.Run("mono", Exe, "\n", out string output));
 
             Assert.Contains("Ticket Manager System uninstalled now", output);
-            Assert.Null(State("services.xml").SelectSingleNode("//service[@name='TicketProcessingService']"));
-            XmlDocument host = State("applicationHost.config");
+            Assert.Null(Installed.State("services.xml").SelectSingleNode("//service[@name='TicketProcessingService']"));
+            XmlDocument host = Installed.State("applicationHost.config");
             Assert.Null(host.SelectSingleNode("//sites/site[@name='TicketManager']"));
             Assert.Null(host.SelectSingleNode("//applicationPools/add[@name='TicketPool']"));
             Assert.NotNull(host.SelectSingleNode("//sites/site[@name='Default Web Site']"));
@@ -41,7 +34,7 @@ namespace TicketManager.Tests
         public void UnknownServiceIsLoggedAndNothingElseIsDone()
         {
             Installed.Install();
-            XmlDocument services = State("services.xml");
+            XmlDocument services = Installed.State("services.xml");
             XmlNode service = services.SelectSingleNode("//service[@name='TicketProcessingService']");
             service.ParentNode.RemoveChild(service);
             services.Save(Path.Combine(Installed.StubsData, "services.xml"));
@@ -50,7 +43,7 @@ namespace TicketManager.Tests
 
             Assert.DoesNotContain("uninstalled now", output);
             Assert.Equal("Cannot open TicketProcessingService service on computer '.'.\n", Installed.Log());
-            Assert.NotNull(State("applicationHost.config").SelectSingleNode("//sites/site[@name='TicketManager']"));
+            Assert.NotNull(Installed.State("applicationHost.config").SelectSingleNode("//sites/site[@name='TicketManager']"));
             Assert.True(Directory.Exists(Installed.Root + "BRIREVEX/TicketManager/TicketM"));
         }
     }
