@@ -19,8 +19,8 @@ namespace TicketM
         }
         private void Session_Start(Object sender, EventArgs e)
         {
-            // Seeds a key named sProject; the routing page reads and writes HProject instead.
-            Session.Add("sProject", "");
+            // Seeds HProject, the key that the routing page reads and writes.
+            Session.Add("HProject", "");
         }
     }
 }

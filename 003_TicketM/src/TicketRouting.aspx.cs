@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Xml;
 using System.Collections;
 using TicketM.Models;
+using UnInstallTicketM;
 
 namespace TicketM
 {
@@ -46,8 +47,7 @@ namespace TicketM
             try
             {
                 // Any failure here is swallowed, so HProject keeps its value from an earlier
-                // request or stays unset, and TicketsDS_Selecting will throw on a null session
-                // entry.
+                // request or the empty one that Session_Start seeds.
                 XmlDocument doc = new XmlDocument();
                 doc.Load(HttpContext.Current.Server.MapPath(ProcessConfigPath));
                 // Reads the value attribute of the appSettings entry whose key is Project.

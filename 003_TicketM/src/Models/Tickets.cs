@@ -11,6 +11,7 @@ using System.IO;
 using System.Net;
 using System.Web;
 using TicketM.ReportService;
+using UnInstallTicketM;
 
 namespace TicketM.Models
 {
