@@ -1008,7 +1008,7 @@ namespace TicketM.Models
                 if ((xmlSearch.SelectSingleNode("WHEN[@value='" + lstAreaId[i] + "']/*/*")) != null)
                 {
                     // Changes the WHEN[@value=areaID]/*/* value attribut from from X                 -->                to Y
-                    xmlSearch.SelectSingleNode("WHEN[@value='" + lstAreaId[i] + "']/*/*").Attributes["value"].Value = xnlSubAreaList[i].Attributes[0].Value;
+                    xmlSearch.SelectSingleNode("WHEN[@value='" + lstAreaId[i] + "']/*/*").Attributes["value"].Value = xnlSubAreaList[i].FirstChild.InnerText;
                 }
                 else
                 {
