@@ -1,10 +1,12 @@
 #!/usr/bin/env bash
-# Serves the installed TicketM site at http://127.0.0.1:$PORT/TicketM/ with Debian's
-# fastcgi-mono-server4 behind nginx-light. Usage: host.sh start | host.sh stop
+# Serves the installed TicketM site at http://127.0.0.1:$PORT/TicketM/, and the report server
+# stand-in at /reportserver/, with Debian's fastcgi-mono-server4 behind nginx-light.
+# Usage: host.sh start | host.sh stop
 set -euo pipefail
 port=${PORT:-8090}
 run=${HOST_RUN:-/tmp/ticketm-host}
 site="/Program Files/BRIREVEX/TicketManager/TicketM"
+reportserver=$(cd "$(dirname "$0")/../stubs/ReportServer" && pwd)
 if [ "${1:-start}" = stop ]; then
   for pid in "$run"/*.pid; do [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; rm -f "$pid"; done
   exit 0
@@ -34,7 +36,7 @@ http {
   }
 }
 CONF
-MONO_IOMAP=all fastcgi-mono-server4 "/applications=/TicketM:$site/" /socket=tcp:127.0.0.1:$((port + 1)) </dev/null >"$run/fastcgi.log" 2>&1 &
+MONO_IOMAP=all fastcgi-mono-server4 "/applications=/TicketM:$site/,/reportserver:$reportserver/" /socket=tcp:127.0.0.1:$((port + 1)) </dev/null >"$run/fastcgi.log" 2>&1 &
 echo $! >"$run/fastcgi.pid"
 nginx -c "$run/nginx.conf" </dev/null >"$run/nginx.log" 2>&1 &
 echo $! >"$run/nginx-master.pid"

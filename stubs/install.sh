@@ -14,4 +14,4 @@ for sample in "$repo"/stubs/*/sample; do cp -r "$sample"/. "$STUBS_DATA"/; done
 cp "$repo"/003_TicketM/Configuration/TicketProcessingService.exe.config "$site/Configuration/"
 plugin="$repo/001_CustomEventHandler/bin/Debug/net48"
 cp "$plugin"/TicketNotification.dll "$plugin"/Microsoft.Exchange.WebServices.dll "$plugin"/Stubs.Directory.dll "$plugins/"
-cp -r "$repo"/003_TicketM/{Web.config,Global.asax,TicketRouting.aspx,App_Data,bin} "$site/"
+cp -r "$repo"/003_TicketM/{Web.config,Global.asax,TicketRouting.aspx,App_Data,Reports,bin} "$site/"

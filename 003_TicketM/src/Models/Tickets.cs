@@ -925,7 +925,7 @@ namespace TicketM.Models
                 // disk stay reusable for the next project.
                 reportXml = reportXml.Replace("[BRIREVEX EMS]", project);
                 File.WriteAllText(file, reportXml);
-                string[] reportFiles = file.Split(new string[] { "\\" }, StringSplitOptions.None);
+                string[] reportFiles = file.Split(new string[] { "\\", "/" }, StringSplitOptions.None);
                 // Removes the last 4 characters of the file name, which are taken to be the
                 // extension. For example, "Tickets.rdl" becomes "Tickets".
                 string reportName = reportFiles[reportFiles.Length - 1].Substring(0, reportFiles[reportFiles.Length - 1].Length - 4);
