@@ -39,7 +39,6 @@ CONF
 MONO_IOMAP=all fastcgi-mono-server4 "/applications=/TicketM:$site/,/reportserver:$reportserver/" /socket=tcp:127.0.0.1:$((port + 1)) </dev/null >"$run/fastcgi.log" 2>&1 &
 echo $! >"$run/fastcgi.pid"
 nginx -c "$run/nginx.conf" </dev/null >"$run/nginx.log" 2>&1 &
-echo $! >"$run/nginx-master.pid"
 url="http://127.0.0.1:$port/TicketM/TicketRouting.aspx"
 for _ in $(seq 90); do curl -fs -o /dev/null --max-time 60 "$url" && break; sleep 1; done
 echo "$url"

@@ -21,7 +21,7 @@ class TfsEventHost
         WorkItemChangedEvent changed = new WorkItemChangedEvent
         {
             PortfolioProject = args[1],
-            CoreFields = new CoreFieldsType { IntegerFields = new[] { new IntegerField { Name = "ID", ReferenceName = "System.Id", OldValue = id, NewValue = id } } },
+            CoreFields = new CoreFieldsType { IntegerFields = new[] { new IntegerField { NewValue = id } } },
         };
         int statusCode;
         string statusMessage;

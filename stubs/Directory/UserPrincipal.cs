@@ -7,9 +7,9 @@ using System.Xml;
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public enum ContextType { Machine, Domain, ApplicationDirectory }
+    public enum ContextType { Domain }
 
-    public enum IdentityType { SamAccountName, Name, UserPrincipalName, DistinguishedName, Sid, Guid }
+    public enum IdentityType { Sid }
 
     public class PrincipalContext : IDisposable
     {
@@ -29,8 +29,6 @@ namespace System.DirectoryServices.AccountManagement
         // The user with that SID, or null when the directory has none.
         public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            if (identityType != IdentityType.Sid)
-                throw new NotSupportedException("Only SIDs are looked up here.");
             XmlDocument users = new XmlDocument();
             users.Load(Path.Combine(Environment.GetEnvironmentVariable("STUBS_DATA") ?? ".", "users.xml"));
             foreach (XmlElement user in users.DocumentElement.SelectNodes("user"))

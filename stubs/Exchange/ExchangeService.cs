@@ -13,10 +13,7 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public ExchangeService(ExchangeVersion requestedServerVersion)
         {
-            RequestedServerVersion = requestedServerVersion;
         }
-
-        public ExchangeVersion RequestedServerVersion { get; private set; }
 
         public Uri Url { get; set; }
 
@@ -50,7 +47,7 @@ namespace Microsoft.Exchange.WebServices.Data
             string outbox = Path.Combine(Environment.GetEnvironmentVariable("STUBS_DATA") ?? ".", "outbox");
             Directory.CreateDirectory(outbox);
             File.WriteAllText(Path.Combine(outbox, DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + "-" + Guid.NewGuid().ToString("N") + ".eml"),
-                "Url: " + service.Url + "\nVersion: " + service.RequestedServerVersion + "\nFrom: " + From
+                "Url: " + service.Url + "\nFrom: " + From
                 + "\nTo: " + string.Join(", ", ToRecipients) + "\nSubject: " + Subject + "\n\n" + Body + "\n");
         }
     }

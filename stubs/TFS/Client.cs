@@ -49,16 +49,6 @@ namespace Microsoft.TeamFoundation.Client
     {
         internal readonly XmlDocument State = TfsState.Load();
 
-        protected TfsConnection(Uri uri, ICredentials credentials)
-        {
-            Uri = uri;
-            Credentials = credentials;
-        }
-
-        public Uri Uri { get; private set; }
-
-        public ICredentials Credentials { get; private set; }
-
         public T GetService<T>()
         {
             return (T)GetService(typeof(T));
@@ -72,7 +62,7 @@ namespace Microsoft.TeamFoundation.Client
     {
         private readonly XmlElement collection;
 
-        public TfsTeamProjectCollection(Uri uri, ICredentials credentials) : base(uri, credentials)
+        public TfsTeamProjectCollection(Uri uri, ICredentials credentials)
         {
             string name = Uri.UnescapeDataString(uri.AbsolutePath.TrimEnd('/').Split('/').Last());
             collection = (XmlElement)State.DocumentElement.SelectSingleNode("collection[@name=" + TfsXml.Literal(name) + "]");
@@ -94,7 +84,7 @@ namespace Microsoft.TeamFoundation.Client
     // The configuration server: http://host:8080/tfs.
     public class TfsConfigurationServer : TfsConnection
     {
-        public TfsConfigurationServer(Uri uri, ICredentials credentials) : base(uri, credentials) { }
+        public TfsConfigurationServer(Uri uri, ICredentials credentials) { }
 
         public override object GetService(Type serviceType)
         {
@@ -138,11 +128,7 @@ namespace Microsoft.TeamFoundation.Client
             XmlElement identity = FindIdentity(factor == IdentitySearchFactor.DisplayName ? "name" : "account", value);
             if (identity == null)
                 return null;
-            return new TeamFoundationIdentity
-            {
-                Descriptor = new IdentityDescriptor { Identifier = identity.GetAttribute("sid") },
-                DisplayName = identity.GetAttribute("name"),
-            };
+            return new TeamFoundationIdentity { Descriptor = new IdentityDescriptor { Identifier = identity.GetAttribute("sid") } };
         }
 
         public Identity ReadIdentity(SearchFactor factor, string factorValue, QueryMembership queryMembership)
@@ -155,8 +141,6 @@ namespace Microsoft.TeamFoundation.Client
                 AddMembers(identity, queryMembership == QueryMembership.Expanded, members);
             return new Identity
             {
-                Sid = identity.GetAttribute("sid"),
-                AccountName = identity.GetAttribute("account"),
                 DisplayName = identity.GetAttribute("name"),
                 MailAddress = identity.GetAttribute("mail"),
                 SecurityGroup = identity.GetAttribute("group") == "true",
@@ -195,14 +179,14 @@ namespace Microsoft.TeamFoundation.Client
         public ProjectInfo GetProjectFromName(string projectName)
         {
             XmlElement project = FindProject("name", projectName);
-            return new ProjectInfo { Name = project.GetAttribute("name"), Uri = project.GetAttribute("uri") };
+            return new ProjectInfo { Uri = project.GetAttribute("uri") };
         }
 
         // The project's structures: its area root (the only one kept here).
         public NodeInfo[] ListStructures(string projectUri)
         {
             XmlElement root = (XmlElement)FindProject("uri", projectUri).SelectSingleNode("areas/Node");
-            return new[] { new NodeInfo { Uri = Area.NodeUri(root), Name = "Area", StructureType = "ProjectModelHierarchy", ProjectUri = projectUri } };
+            return new[] { new NodeInfo { Uri = Area.NodeUri(root) } };
         }
 
         // The nodes with their subtrees, in TFS's form: Node elements with Path "\Project\Area\...",
@@ -262,7 +246,7 @@ namespace Microsoft.TeamFoundation.Client
 
 namespace Microsoft.TeamFoundation.Framework.Common
 {
-    public enum IdentitySearchFactor { AccountName, DisplayName, AdministratorsGroup, Identifier, MailAddress, General }
+    public enum IdentitySearchFactor { AccountName, DisplayName }
 
     public enum MembershipQuery { None, Direct, Expanded }
 
@@ -291,20 +275,17 @@ namespace Microsoft.TeamFoundation.Framework.Client
     public class TeamFoundationIdentity
     {
         public IdentityDescriptor Descriptor { get; set; }
-        public string DisplayName { get; set; }
     }
 }
 
 namespace Microsoft.TeamFoundation.Server
 {
-    public enum SearchFactor { Sid, AccountName, DistinguishedName, AdministrativeApplicationGroup, ServiceApplicationGroup, EveryoneApplicationGroup }
+    public enum SearchFactor { Sid, AccountName }
 
     public enum QueryMembership { None, Direct, Expanded }
 
     public class Identity
     {
-        public string Sid { get; set; }
-        public string AccountName { get; set; }
         public string DisplayName { get; set; }
         public string MailAddress { get; set; }
         public bool SecurityGroup { get; set; }
@@ -319,16 +300,12 @@ namespace Microsoft.TeamFoundation.Server
 
     public class ProjectInfo
     {
-        public string Name { get; set; }
         public string Uri { get; set; }
     }
 
     public class NodeInfo
     {
         public string Uri { get; set; }
-        public string Name { get; set; }
-        public string StructureType { get; set; }
-        public string ProjectUri { get; set; }
     }
 
     public interface ICommonStructureService

@@ -38,9 +38,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Server
 {
     public class IntegerField
     {
-        public string Name { get; set; }
-        public string ReferenceName { get; set; }
-        public int OldValue { get; set; }
         public int NewValue { get; set; }
     }
 

@@ -128,11 +128,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             get { return Element.GetAttribute("name"); }
         }
 
-        public Uri Uri
-        {
-            get { return new Uri(Element.GetAttribute("uri")); }
-        }
-
         public WorkItemTypeCollection WorkItemTypes { get; private set; }
 
         public NodeCollection AreaRootNodes
@@ -159,12 +154,9 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal Node(XmlElement element)
         {
             Id = int.Parse(element.GetAttribute("id"));
-            Name = element.GetAttribute("name");
         }
 
         public int Id { get; private set; }
-
-        public string Name { get; private set; }
     }
 
     public class NodeCollection : ReadOnlyList<Node>
@@ -435,7 +427,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal WorkItemCollection(List<WorkItem> items) : base(items) { }
     }
 
-    // The read-only lists of the object model: Count, an index and enumeration.
+    // The read-only lists of the object model: an index and enumeration.
     public class ReadOnlyList<T> : IEnumerable<T>
     {
         internal readonly List<T> Items;
@@ -443,11 +435,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal ReadOnlyList(List<T> items)
         {
             Items = items;
-        }
-
-        public int Count
-        {
-            get { return Items.Count; }
         }
 
         public T this[int index]
