@@ -79,7 +79,6 @@ namespace ReportServer
 
     public class CatalogItem
     {
-        public string ID;
         public string Name;
         public string Path;
         public string TypeName;
@@ -93,10 +92,6 @@ namespace ReportServer
 
     public class Warning
     {
-        public string Code;
-        public string Severity;
-        public string ObjectName;
-        public string ObjectType;
         public string Message;
     }
 }

@@ -40,10 +40,7 @@ namespace TicketM.ReportService
     [XmlType(Namespace = ReportingService2010.Namespace)]
     public class CatalogItem
     {
-        public string ID;
         public string Name;
-        public string Path;
-        public string TypeName;
     }
 
     [XmlType(Namespace = ReportingService2010.Namespace)]
@@ -56,10 +53,6 @@ namespace TicketM.ReportService
     [XmlType(Namespace = ReportingService2010.Namespace)]
     public class Warning
     {
-        public string Code;
-        public string Severity;
-        public string ObjectName;
-        public string ObjectType;
         public string Message;
     }
 }
