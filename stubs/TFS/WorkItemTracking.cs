@@ -32,12 +32,22 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             TfsState.Save(State);
         }
 
+        private XmlElement Find(int id)
+        {
+            return (XmlElement)Collection.SelectSingleNode("project/workitem[@id='" + id + "']");
+        }
+
+        private WorkItem Load(XmlElement element)
+        {
+            return new WorkItem(Projects[((XmlElement)element.ParentNode).GetAttribute("name")].WorkItemTypes[element.GetAttribute("type")], element);
+        }
+
         public WorkItem GetWorkItem(int id)
         {
-            XmlElement element = (XmlElement)Collection.SelectSingleNode("project/workitem[@id='" + id + "']");
+            XmlElement element = Find(id);
             if (element == null)
                 throw new TeamFoundationServerException("TF26198: The work item does not exist, or you do not have permission to access it.");
-            return new WorkItem(Projects[((XmlElement)element.ParentNode).GetAttribute("name")].WorkItemTypes[element.GetAttribute("type")], element);
+            return Load(element);
         }
 
         private static readonly Regex Condition = new Regex(@"^\s*\[([^\]]+)\]\s*=\s*(?:@(\w+)|'([^']*)')\s*$");
@@ -62,7 +72,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             List<WorkItem> found = new List<WorkItem>();
             foreach (XmlElement element in Collection.SelectNodes("project/workitem"))
             {
-                WorkItem item = GetWorkItem(int.Parse(element.GetAttribute("id")));
+                WorkItem item = Load(element);
                 if (conditions.All(c => string.Equals(Convert.ToString(item.Fields[c.Key].Value), c.Value, StringComparison.OrdinalIgnoreCase)))
                     found.Add(item);
             }
@@ -75,7 +85,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             List<WorkItemOperationError> errors = new List<WorkItemOperationError>();
             foreach (int id in ids)
             {
-                XmlNode element = Collection.SelectSingleNode("project/workitem[@id='" + id + "']");
+                XmlElement element = Find(id);
                 if (element == null)
                     errors.Add(new WorkItemOperationError { Id = id, Exception = new TeamFoundationServerException("TF237090: Work item " + id + " does not exist.") });
                 else
