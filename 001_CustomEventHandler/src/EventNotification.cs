@@ -79,7 +79,7 @@ namespace CustomEventHandler
                     WorkItem wi = wistore.GetWorkItem(evArgs.CoreFields.IntegerFields[0].NewValue);
                     Project teamProject = wistore.Projects[evArgs.PortfolioProject];
 
-                    if (wi.Type == teamProject.WorkItemTypes["Ticket"] && (wi.Fields["BRIREVEX.AllowNotification"].Value.ToString() == "All" || (wi.Fields["BRIREVEX.AllowNotification"].Value.ToString() == "Create Only" && wi.Fields["State"].OriginalValue.ToString() == ""))
+                    if (wi.Type == teamProject.WorkItemTypes["Ticket"] && (wi.Fields["BRIREVEX.AllowNotification"].Value.ToString() == "All" || (wi.Fields["BRIREVEX.AllowNotification"].Value.ToString() == "Create Only" && Convert.ToString(wi.Fields["State"].OriginalValue) == ""))
                         && int.Parse(wi.Fields["BRIREVEX.MyEfforts"].Value.ToString()) != 0)
                     {
                         Logger.CreateLogEntry("message creation started");
@@ -165,7 +165,7 @@ namespace CustomEventHandler
                     {
                         previousRevision = revision;
                     }
-                    if (wi.Type == teamProject.WorkItemTypes["Ticket"] && previousRevision.Fields["System.AssignedTo"].Value.ToString() != previousRevision.Fields["System.AssignedTo"].OriginalValue.ToString())
+                    if (wi.Type == teamProject.WorkItemTypes["Ticket"] && Convert.ToString(previousRevision.Fields["System.AssignedTo"].Value) != Convert.ToString(previousRevision.Fields["System.AssignedTo"].OriginalValue))
                     {
                         wi.Fields["BRIREVEX.MyEfforts"].Value = 0;
                         wi.Save();

@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace CustomEventHandler
 {
     class Logger
     {
+        // One entry at a time: the server hands events to the plug-in on several threads.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void CreateLogEntry(string Message)
         {
             string directorypath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\BRIREVEX\Logs";

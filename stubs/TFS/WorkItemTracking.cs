@@ -376,7 +376,8 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal RevisionCollection(List<Revision> revisions) : base(revisions) { }
     }
 
-    // A field's OriginalValue is its value in the revision before ("" in the first revision).
+    // A field's OriginalValue is its value in the revision before; a field with no value, such as
+    // any OriginalValue in the first revision, reads null.
     public class FieldCollection
     {
         private readonly WorkItem item;
@@ -404,7 +405,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             if (string.Equals(referenceName, "System.WorkItemType", StringComparison.OrdinalIgnoreCase))
                 return item.Type.Name;
             string value;
-            return values.TryGetValue(referenceName, out value) ? value : "";
+            return values.TryGetValue(referenceName, out value) && value != "" ? value : null;
         }
     }
 

@@ -116,6 +116,8 @@ namespace TicketManager.Tests
             Assert.Equal("Switch in room 4 is down", copy.SelectSingleNode("field[@name='System.Title']").InnerText);
             Assert.Equal("No link on ports 1 to 8.", copy.SelectSingleNode("field[@name='System.Description']").InnerText);
             Assert.Equal("New", copy.SelectSingleNode("field[@name='System.State']").InnerText);
+            // The copy has no assignee yet.
+            Assert.Equal(new object[] { 5, "New", "", "No link on ports 1 to 8." }, ((DataTable)site.Call("GetTicket", 5, "Support")).Rows[0].ItemArray);
         }
     }
 }

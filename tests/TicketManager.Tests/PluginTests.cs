@@ -57,6 +57,12 @@ namespace TicketManager.Tests
             Saved(1, "Support");
             Assert.Single(Outbox());
             Assert.Equal(3, Revisions(1).Count);
+
+            // Just created, assigned from the start, mail on "Create Only": mailed, efforts reset.
+            Saved(4, "Operations");
+            Assert.Equal(2, Outbox().Length);
+            Assert.Equal(2, Revisions(4).Count);
+            Assert.Equal("0", LastEfforts(4));
         }
 
         [Fact]

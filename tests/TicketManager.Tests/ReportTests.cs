@@ -31,6 +31,7 @@ namespace TicketManager.Tests
                 // A project that the report server has no folder for: its fault reaches the caller.
                 Exception missing = Assert.Throws<InvalidOperationException>(() => site.Call("UploadReports", "Nowhere"));
                 Assert.Contains("cannot be found", missing.Message);
+                Assert.Contains("[Team Project Hierarchy].[BRIREVEX EMS]", File.ReadAllText(file));
             }
             finally
             {

@@ -43,6 +43,10 @@ namespace TicketManager.Tests
                 Assert.Null(state.SelectSingleNode("//workitem[@id='1']"));
                 Assert.NotNull(state.SelectSingleNode("//project[@name='Operations']/workitem/revision/field[@name='System.Title' and .='Printer on floor 2 jams']"));
                 Assert.Null(state.SelectSingleNode("//project[@name='Support']/workitem/revision/field[.='Printer on floor 2 jams']"));
+
+                // Stored again from the same page: the ticket is gone, and the page says it failed.
+                WebException failed = Assert.Throws<WebException>(() => Post(page, "PrjLst", "Operations", "StoreButton", "Store"));
+                Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)failed.Response).StatusCode);
             }
             finally
             {

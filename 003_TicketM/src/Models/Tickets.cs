@@ -138,9 +138,8 @@ namespace TicketM.Models
                 DataRow dr = dtReturn.NewRow();
                 dr["ID"] = wi.Id;
                 dr["State"] = wi.State;
-                // Throws when the work item has no assignee value. The catch then returns a table
-                // with no rows.
-                dr["Assigned To"] = wi.Fields["System.AssignedTo"].Value.ToString();
+                // A work item with no assignee shows an empty one.
+                dr["Assigned To"] = Convert.ToString(wi.Fields["System.AssignedTo"].Value);
 
                 dr["Description"] = wi.Description;
                 dtReturn.Rows.Add(dr);
@@ -194,8 +193,8 @@ namespace TicketM.Models
                     // A revision counts only when it changed the assignee away from a non-empty
                     // previous one. Its effort value goes to the previous assignee, who is the one
                     // who just handed the ticket on.
-                    if ((r.Fields["System.AssignedTo"].Value.ToString() != r.Fields["System.AssignedTo"].OriginalValue.ToString())
-                        && (r.Fields["System.AssignedTo"].OriginalValue.ToString() != ""))
+                    if ((Convert.ToString(r.Fields["System.AssignedTo"].Value) != Convert.ToString(r.Fields["System.AssignedTo"].OriginalValue))
+                        && (Convert.ToString(r.Fields["System.AssignedTo"].OriginalValue) != ""))
                     {
                         // Effort is keyed by the outgoing assignee. For example, if A hands over
                         // with 3 and later A hands over again with 2, A gets one row with 5.
@@ -911,7 +910,7 @@ namespace TicketM.Models
             XmlNode xnRoot = doc.DocumentElement;
             string reportserver = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='ReportServerName']").Attributes["value"].Value; ;
             string collectionname = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='Collection']").Attributes["value"].Value; ;
-            string path = HttpContext.Current.Server.MapPath("/TicketM/Reports");
+            string path = HttpContext.Current.Server.MapPath("~/Reports");
             string tfsusername = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='UserName']").Attributes["value"].Value;
             string tfspassword = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='Password']").Attributes["value"].Value;
             string tfsdomain = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='Domain']").Attributes["value"].Value;
@@ -925,50 +924,55 @@ namespace TicketM.Models
                 // disk stay reusable for the next project.
                 reportXml = reportXml.Replace("[BRIREVEX EMS]", project);
                 File.WriteAllText(file, reportXml);
-                string[] reportFiles = file.Split(new string[] { "\\", "/" }, StringSplitOptions.None);
-                // Removes the last 4 characters of the file name, which are taken to be the
-                // extension. For example, "Tickets.rdl" becomes "Tickets".
-                string reportName = reportFiles[reportFiles.Length - 1].Substring(0, reportFiles[reportFiles.Length - 1].Length - 4);
-                //Create report services instance
-                ReportingService2010 svc = new ReportingService2010();
-                NetworkCredential netCredential = new NetworkCredential(tfsusername, tfspassword, tfsdomain);
-                svc.Credentials = netCredential;
-                svc.Url = @"http://" + reportserver + "/reportserver/ReportService2010.asmx";
-                CatalogItem[] children = svc.ListChildren(@"/TfsReports/" + collectionname + "/" + teamproject, true);
-                CatalogItem reportsFolder = null;
-                bool reportsFound = false;
-
-                // Check Reports folder exists
-                foreach (CatalogItem item in children)
+                try
                 {
-                    if (item.Name == "TicketM")
+                    string[] reportFiles = file.Split(new string[] { "\\", "/" }, StringSplitOptions.None);
+                    // Removes the last 4 characters of the file name, which are taken to be the
+                    // extension. For example, "Tickets.rdl" becomes "Tickets".
+                    string reportName = reportFiles[reportFiles.Length - 1].Substring(0, reportFiles[reportFiles.Length - 1].Length - 4);
+                    //Create report services instance
+                    ReportingService2010 svc = new ReportingService2010();
+                    NetworkCredential netCredential = new NetworkCredential(tfsusername, tfspassword, tfsdomain);
+                    svc.Credentials = netCredential;
+                    svc.Url = @"http://" + reportserver + "/reportserver/ReportService2010.asmx";
+                    CatalogItem[] children = svc.ListChildren(@"/TfsReports/" + collectionname + "/" + teamproject, true);
+                    CatalogItem reportsFolder = null;
+                    bool reportsFound = false;
+
+                    // Check Reports folder exists
+                    foreach (CatalogItem item in children)
                     {
-                        reportsFound = true;
+                        if (item.Name == "TicketM")
+                        {
+                            reportsFound = true;
+                        }
                     }
-                }
-                if (!reportsFound)
-                {
-                    // The TicketM folder is created only when the listing of the project folder
-                    // shows no item with that name, and the listing is recursive.
-                    reportsFolder = svc.CreateFolder("TicketM", @"/TfsReports/" + collectionname + "/" + teamproject, null);
-                }
+                    if (!reportsFound)
+                    {
+                        // The TicketM folder is created only when the listing of the project folder
+                        // shows no item with that name, and the listing is recursive.
+                        reportsFolder = svc.CreateFolder("TicketM", @"/TfsReports/" + collectionname + "/" + teamproject, null);
+                    }
 
-                // Upload the reports
-                byte[] definition = null;
-                Warning[] warnings = null;
-                FileStream stream = File.OpenRead(file);
-                definition = new byte[stream.Length];
-                // The whole file is read in one call, which limits the size to int range.
-                stream.Read(definition, 0, (int)stream.Length);
-                stream.Close();
-                // true overwrites an existing report of the same name, so running the upload again
-                // replaces the reports.
-                svc.CreateCatalogItem("Report", reportName, @"/TfsReports/" + collectionname + "/" + teamproject + "/" + "TicketM", true, definition, null, out warnings);
-                reportXml = File.ReadAllText(file);
-                // Restores the placeholder in the file. If the upload above throws, this step does
-                // not run and the file keeps the substituted name.
-                reportXml = reportXml.Replace(project, "[BRIREVEX EMS]");
-                File.WriteAllText(file, reportXml);
+                    // Upload the reports
+                    byte[] definition = null;
+                    Warning[] warnings = null;
+                    FileStream stream = File.OpenRead(file);
+                    definition = new byte[stream.Length];
+                    // The whole file is read in one call, which limits the size to int range.
+                    stream.Read(definition, 0, (int)stream.Length);
+                    stream.Close();
+                    // true overwrites an existing report of the same name, so running the upload again
+                    // replaces the reports.
+                    svc.CreateCatalogItem("Report", reportName, @"/TfsReports/" + collectionname + "/" + teamproject + "/" + "TicketM", true, definition, null, out warnings);
+                }
+                finally
+                {
+                    reportXml = File.ReadAllText(file);
+                    // Restores the placeholder in the file, also when the upload above throws.
+                    reportXml = reportXml.Replace(project, "[BRIREVEX EMS]");
+                    File.WriteAllText(file, reportXml);
+                }
 
             }
         }           // Close UploadReports
@@ -1068,13 +1072,14 @@ namespace TicketM.Models
 
                 List<int> witId = new List<int>();
                 witId.Add(wi.Id);
-                wis.DestroyWorkItems(witId);
+                foreach (WorkItemOperationError error in wis.DestroyWorkItems(witId))
+                    throw error.Exception;
             }
             catch
             {
-                // Any failure is logged and not rethrown, so the caller never learns whether the
-                // move completed.
+                // Any failure is logged and rethrown, so the caller learns the move did not complete.
                 Logger.CreateLogEntry("Failed to move work item " + ticketId);
+                throw;
             }
         }
     }           // Close Class Tickets
