@@ -18,13 +18,13 @@ namespace UnInstallTicketM
         {
             try
             {
-                string LogPath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) +  @"Program Files\BRIREVEX\TicketManager";
+                string TicketManagerPath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) +  @"Program Files\BRIREVEX\TicketManager";
                 ServiceController sc = new ServiceController("TicketProcessingService");
                 // The service is stopped before its executable is unregistered from that same
                 // folder.
                 sc.Stop();
                 Logger.CreateLogEntry("Service stopped");
-                string ServicePath = LogPath + @"\TicketM\Configuration\TicketProcessingService.exe";
+                string ServicePath = TicketManagerPath + @"\TicketM\Configuration\TicketProcessingService.exe";
                 ManagedInstallerClass.InstallHelper(new string[] { "/u", ServicePath });
                 Logger.CreateLogEntry("Service uninstalled");
                 ServerManager iisManager = new ServerManager();
@@ -44,9 +44,9 @@ namespace UnInstallTicketM
                 Directory.Delete(BRIREVEXPath, true);
                 Logger.CreateLogEntry("folder BRIREVEX under program files deleted");
                 string TicketNotificationDLL = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\Microsoft Team Foundation Server 11.0\Application Tier\Web Services\bin\Plugins\TicketNotification.dll";
-                string TicketConfigConfig = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\Microsoft Team Foundation Server 11.0\Application Tier\Web Services\bin\Plugins\TicketNotification.dll.config";
+                string TicketNotificationConfig = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\Microsoft Team Foundation Server 11.0\Application Tier\Web Services\bin\Plugins\TicketNotification.dll.config";
                 File.Delete(TicketNotificationDLL);
-                File.Delete(TicketConfigConfig);
+                File.Delete(TicketNotificationConfig);
                 Logger.CreateLogEntry("Files from plugins deleted. Event handlers");
                 Console.WriteLine("Ticket Manager System uninstalled now... Press any key");
                 Console.ReadLine();
