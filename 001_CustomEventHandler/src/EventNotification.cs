@@ -43,7 +43,6 @@ namespace CustomEventHandler
             doc.XmlResolver = null;
             doc.Load(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\BRIREVEX\TicketManager\TicketM\Configuration\TicketProcessingService.exe.config");
 
-            XmlNode node = doc.DocumentElement;
             return doc.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']").Attributes["value"].Value;
         }
         public EventNotificationStatus ProcessEvent(TeamFoundationRequestContext requestContext, NotificationType notificationType, object notificationEventArgs, out int statusCode, out string statusMessage, out ExceptionPropertyCollection properties)
@@ -106,7 +105,7 @@ namespace CustomEventHandler
                         mailbody += "<BR><a href=\"" + url + "</a>";
 
                         Logger.CreateLogEntry("Message created");
-                        IIdentityManagementService oIdentityManagementService = tfs.GetService<IIdentityManagementService>(); ;
+                        IIdentityManagementService oIdentityManagementService = tfs.GetService<IIdentityManagementService>();
                         Microsoft.TeamFoundation.Framework.Client.TeamFoundationIdentity oTeamFoundationIdentity = oIdentityManagementService.ReadIdentity(IdentitySearchFactor.DisplayName, assignto, MembershipQuery.Expanded, ReadIdentityOptions.IncludeReadFromSource);
 
                         emailDomain = oEmailNotificationFromAddress.Substring(oEmailNotificationFromAddress.LastIndexOf("@") + 1);

@@ -140,11 +140,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         public WorkItemTypeCollection WorkItemTypes { get; private set; }
 
-        public NodeCollection AreaRootNodes
-        {
-            get { return new NodeCollection(Element.SelectNodes("areas/Node/Node").Cast<XmlElement>().Select(n => new Node(n)).ToList()); }
-        }
-
         // Finds a node by its path below the project's area root, such as "Hardware\Printers".
         public Node FindNodeInSubTree(string path, Node.TreeType treeType)
         {
@@ -167,11 +162,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         }
 
         public int Id { get; private set; }
-    }
-
-    public class NodeCollection : ReadOnlyList<Node>
-    {
-        internal NodeCollection(List<Node> nodes) : base(nodes) { }
     }
 
     // The project's types; the same instance for a name each time, as TFS's cache gives it.

@@ -58,7 +58,7 @@ namespace TicketM.Models
         public DataTable GetTickets(string sProject)
         {
             DataTable dtReturn = new DataTable();
-            DataColumn dcReturn = dtReturn.Columns.Add("TicketId", typeof(Int32));
+            dtReturn.Columns.Add("TicketId", typeof(Int32));
             dtReturn.Columns.Add("TicketTitle", typeof(string));
             try
             {
@@ -695,7 +695,6 @@ namespace TicketM.Models
                 TfsTeamProjectCollection tpc = Connect2Tfs(uName, passwd, domain, tfs, collection);
                 WorkItemStore wis = tpc.GetService<WorkItemStore>();             // To get the workitem store
                 Microsoft.TeamFoundation.WorkItemTracking.Client.Project tfsProject = wis.Projects[project];
-                NodeCollection ncAreaRootNodes = tfsProject.AreaRootNodes;          // Create a node form the root areas
                 // Throws when the area path is not found, and the exception reaches the caller.
                 Node retNode = tfsProject.FindNodeInSubTree(AreaPath, Node.TreeType.Area);
                 return retNode.Id;
@@ -908,8 +907,8 @@ namespace TicketM.Models
             XmlDocument doc = new XmlDocument();
             doc.Load(HttpContext.Current.Server.MapPath(ProcessConfigPath));
             XmlNode xnRoot = doc.DocumentElement;
-            string reportserver = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='ReportServerName']").Attributes["value"].Value; ;
-            string collectionname = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='Collection']").Attributes["value"].Value; ;
+            string reportserver = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='ReportServerName']").Attributes["value"].Value;
+            string collectionname = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='Collection']").Attributes["value"].Value;
             string path = HttpContext.Current.Server.MapPath("~/Reports");
             string tfsusername = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='UserName']").Attributes["value"].Value;
             string tfspassword = xnRoot.SelectSingleNode("/configuration/appSettings/add[@key='Password']").Attributes["value"].Value;
