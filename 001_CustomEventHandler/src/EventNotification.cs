@@ -65,9 +65,9 @@ namespace CustomEventHandler
                     TfsTeamProjectCollection tfs = new TfsTeamProjectCollection(new Uri("http://" + machine + ":8080/tfs/" + ReadSetting("Collection")), myTFSCred);
 
                     TfsConfigurationServer confS = new TfsConfigurationServer(new Uri("http://" + machine + ":8080/tfs"), myTFSCred);
-                    ITeamFoundationRegistry farm = confS.GetService<ITeamFoundationRegistry>();
-                    string oSMTPServer = farm.GetValue("/Service/Integration/Settings/SmtpServer");
-                    string oEmailNotificationFromAddress = farm.GetValue("/Service/Integration/Settings/EmailNotificationFromAddress");
+                    ITeamFoundationRegistry registry = confS.GetService<ITeamFoundationRegistry>();
+                    string oSMTPServer = registry.GetValue("/Service/Integration/Settings/SmtpServer");
+                    string oEmailNotificationFromAddress = registry.GetValue("/Service/Integration/Settings/EmailNotificationFromAddress");
 
                     string emailDomain = "";
 

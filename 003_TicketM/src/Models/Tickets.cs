@@ -573,7 +573,7 @@ namespace TicketM.Models
                 throw;
             }           // Close catch
             return dtRoutingTable;
-        }           // Close ReadRountingFromTFS
+        }           // Close ReadRoutingFromTFS
 
         /// <summary>
         /// Builds an XPath string literal for the given value
@@ -761,9 +761,9 @@ namespace TicketM.Models
 
                 TfsTeamProjectCollection tpc = Connect2Tfs(uName, passwd, domain, tfs, collection);
                 WorkItemStore wis = (WorkItemStore)tpc.GetService(typeof(WorkItemStore));
-                foreach (Microsoft.TeamFoundation.WorkItemTracking.Client.Project wit in wis.Projects)
+                foreach (Microsoft.TeamFoundation.WorkItemTracking.Client.Project tfsProject in wis.Projects)
                 {
-                    alReturn.Add(wit.Name);
+                    alReturn.Add(tfsProject.Name);
                 }
             }           // Close try
             catch
